@@ -177,10 +177,11 @@ namespace Microsoft.Office.Interop.Excel
             }
             set
             {
+                // What falls outside the range is not written.
                 var values = (object[,])(object)value;
-                for (int row = 0; row < values.GetLength(0); row++)
+                for (int row = 0; row < Math.Min(values.GetLength(0), Cells.RowCount()); row++)
                 {
-                    for (int column = 0; column < values.GetLength(1); column++)
+                    for (int column = 0; column < Math.Min(values.GetLength(1), Cells.ColumnCount()); column++)
                     {
                         this[row + 1, column + 1] = values[row + values.GetLowerBound(0), column + values.GetLowerBound(1)];
                     }
