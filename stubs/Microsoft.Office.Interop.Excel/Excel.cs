@@ -45,7 +45,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Close()
         {
-            foreach (var workbook in _open.ToList())
+            foreach (var workbook in _open)
             {
                 workbook.Close(Type.Missing, Type.Missing, Type.Missing);
             }
@@ -64,7 +64,7 @@ namespace Microsoft.Office.Interop.Excel
         readonly XLWorkbook _book;
         string _path;
 
-        public Workbook(XLWorkbook book, string path)
+        internal Workbook(XLWorkbook book, string path)
         {
             _book = book;
             _path = path;
@@ -97,7 +97,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         readonly XLWorkbook _book;
 
-        public Sheets(XLWorkbook book)
+        internal Sheets(XLWorkbook book)
         {
             _book = book;
         }
@@ -119,7 +119,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Worksheet
     {
-        public Worksheet(IXLWorksheet sheet)
+        internal Worksheet(IXLWorksheet sheet)
         {
             Sheet = sheet;
         }
@@ -141,7 +141,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Range
     {
-        public Range(IXLRange cells)
+        internal Range(IXLRange cells)
         {
             Cells = cells;
         }
