@@ -46,6 +46,15 @@ namespace GarroTec.ExcelInterop.Tests
             Assert.Equal(new[] { "Cities", "People", "Sheet1" }, book.Worksheets.Select(sheet => sheet.Name));
             Assert.Equal(new[] { "Name|Age", "Ada|31", "Alan|" }, Lines(book.Worksheet("People")));
             Assert.Equal(new[] { "City", "Lisbon" }, Lines(book.Worksheet("Cities")));
+
+            var bad = new DataSet();
+            bad.Tables.Add(new DataTable("Bad/Name")); // a name no worksheet may take
+            writer = new ExcelWriteEntry(path, false);
+            writer.Open();
+            Assert.False(writer.WriteDataSetToExcel(bad, false));
+            writer.Close();
+            var folder = Directory.CreateDirectory(Path.Combine(_folder, "folder.xlsx")).FullName; // can't be saved as a file
+            Assert.Throws<IOException>(() => new ExcelWriteEntry(folder, false).Open());
         }
 
         [Fact]
@@ -94,8 +103,7 @@ namespace GarroTec.ExcelInterop.Tests
             reader.Close();
 
             var missing = new ExcelReadEntry(Path.Combine(_folder, "missing.xlsx"), false);
-            missing.Open();
-            Assert.Empty(missing.WorksheetNames);
+            Assert.ThrowsAny<Exception>(() => missing.Open());
         }
 
         [Fact]
@@ -107,6 +115,7 @@ namespace GarroTec.ExcelInterop.Tests
                 Lines(reader.GetAllDataFromWorksheet("Data", true)));
             Assert.Equal(new[] { "0|1|2|3", "Name||Age|Town", "Ada||31|Lisbon", "Alan|x|41|Quito" },
                 Lines(reader.GetAllDataFromWorksheet("Data", false)));
+            Assert.Equal(new[] { "Name|2" }, Lines(reader.GetAllDataFromWorksheet("Other", true)));
             Assert.Null(reader.GetAllDataFromWorksheet("Missing", true));
             reader.Close();
         }
@@ -118,6 +127,7 @@ namespace GarroTec.ExcelInterop.Tests
             reader.Open();
             Assert.Equal(new[] { "31|Lisbon", "41|Quito" }, Lines(reader.GetDataByRangeFromWorksheet("Data", 2, 3, 3, 4, true)));
             Assert.Equal(new[] { "0|1", "31|Lisbon", "41|Quito" }, Lines(reader.GetDataByRangeFromWorksheet("Data", 2, 3, 3, 4, false)));
+            Assert.Equal(new[] { "Name|1" }, Lines(reader.GetDataByRangeFromWorksheet("Other", 1, 1, 1, 2, true)));
             reader.Close();
         }
 
@@ -137,7 +147,7 @@ namespace GarroTec.ExcelInterop.Tests
             sheet.Cell("B3").Value = "x";
             sheet.Cell("C3").Value = 41;
             sheet.Cell("D3").Value = "Quito";
-            book.AddWorksheet("Other");
+            book.AddWorksheet("Other").Range("A1:B1").Value = "Name"; // two equal headers
             book.SaveAs(path);
             return path;
         }

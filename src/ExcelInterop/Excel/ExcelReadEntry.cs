@@ -2,6 +2,7 @@ using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Runtime.InteropServices;
 using DataTable = System.Data.DataTable;
 
@@ -88,7 +89,7 @@ namespace GarroTec.ExcelInterop
                     for (int i = 0; i <= __columns - 1; i++)
                     {
                         object __header = __engarray[1, i + 1];
-                        if (__header == null)
+                        if (__header == null || __dt.Columns.Cast<DataColumn>().Any(c => c.ColumnName == __header.ToString()))
                         {
                             __dt.Columns.Add(i.ToString());
                         }
@@ -193,7 +194,7 @@ namespace GarroTec.ExcelInterop
                     for (int i = 1; i <= __columns; i++)
                     {
                         var __header = engarray[1, i];
-                        if (__header == null)
+                        if (__header == null || __dt.Columns.Cast<DataColumn>().Any(c => c.ColumnName == __header.ToString()))
                         {
                             __dt.Columns.Add(i.ToString());
                         }
@@ -253,9 +254,9 @@ namespace GarroTec.ExcelInterop
         /// </summary>
         private void OpenExcelWorkbook()
         {
+            Application __appXL = null; // Excel Application.
             try
             {
-                Application __appXL = null; // Excel Application.
                 Workbook __wbXL = null; // Excel Workbook.
 
                 // Creates new Excel Application.
@@ -274,7 +275,13 @@ namespace GarroTec.ExcelInterop
             }
             catch
             {
+                // Quits the Excel Application if the Workbook could not be opened.
+                if (__appXL != null)
+                {
+                    __appXL.Quit();
+                }
 
+                throw;
             }
         }
         /// <summary>

@@ -61,12 +61,13 @@ namespace GarroTec.ExcelInterop
         {
             try
             {
+                bool written = true; // Whether every DataTable was written.
                 foreach (DataTable datatable in dataset.Tables)
                 {
-                    WriteExcelWorksheet(datatable.TableName, datatable, clear);
+                    written &= WriteExcelWorksheet(datatable.TableName, datatable, clear);
                 }
 
-                return true;
+                return written;
             }
             catch
             {
@@ -146,9 +147,9 @@ namespace GarroTec.ExcelInterop
         /// </summary>
         void OpenExcelWorkbook()
         {
+            Excel.Application __appXL = null; // Excel Application.
             try
             {
-                Excel.Application __appXL = null; // Excel Application.
                 Excel.Workbook __wbXL = null; // Excel Workbook.
 
                 if (File.Exists(_path))
@@ -186,11 +187,21 @@ namespace GarroTec.ExcelInterop
                         _appXL = __appXL;
                         _wbXL = __wbXL;
                     }
+                    else
+                    {
+                        throw new IOException("Could not create the Excel Workbook: " + _path);
+                    }
                 }
             }
             catch
             {
+                // Quits the Excel Application if the Workbook could not be opened.
+                if (__appXL != null)
+                {
+                    __appXL.Quit();
+                }
 
+                throw;
             }
         }
 
@@ -241,6 +252,7 @@ namespace GarroTec.ExcelInterop
         /// <returns>Boolean, true if new Excel Workbook is created.</returns>
         bool CreateExcelWorkbook()
         {
+            Excel.Application __appXL = null; // Excel Application.
             try
             {
                 if (File.Exists(_path))
@@ -249,7 +261,6 @@ namespace GarroTec.ExcelInterop
                 }
                 else
                 {
-                    Excel.Application __appXL = null; // Excel Application.
                     Excel.Workbook __wbXL = null; // Excel Workbook.
 
                     // Make Excel Application visible if _isvisible == true.
@@ -274,8 +285,13 @@ namespace GarroTec.ExcelInterop
             }
             catch
             {
-                return false;
+                // Quits the Excel Application if the new Workbook could not be saved.
+                if (__appXL != null)
+                {
+                    __appXL.Quit();
+                }
 
+                return false;
             }
         }
 
