@@ -119,15 +119,13 @@ namespace GarroTec.ExcelInterop
                         }
                         else
                         {
-                            string st = datatable.Rows[ii].ItemArray[iii].ToString();
-                            table[ii, iii] = st;
+                            table[ii, iii] = datatable.Rows[ii].ItemArray[iii].ToString();
                         }
                     }
                 }
 
                 // Creates cell range to write to.
-                var t = ExcelColumnName(columns);
-                var xclRange = "A2:" + t + (rows + 1);
+                var xclRange = "A2:" + ExcelColumnName(columns) + (rows + 1);
                 __xlws.get_Range(xclRange, Type.Missing).Value2 = table;
 
                 return true;
@@ -170,8 +168,7 @@ namespace GarroTec.ExcelInterop
                 }
                 else
                 {
-                    var t = CreateExcelWorkbook();
-                    if (t)
+                    if (CreateExcelWorkbook())
                     {
                         // Creates new Excel Application.
                         __appXL = (Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
@@ -230,11 +227,9 @@ namespace GarroTec.ExcelInterop
                 {
                     // Adds a new Worksheet with the given name.
                     var __xlws_sheets = _wbXL.Sheets;
-                    var __xlws_copy = (Excel.Worksheet)__xlws_sheets.Add(__xlws_sheets[1], Type.Missing,
+                    __xlws = (Excel.Worksheet)__xlws_sheets.Add(__xlws_sheets[1], Type.Missing,
                         Type.Missing, Type.Missing);
-                    __xlws_copy.Name = name;
-
-                    __xlws = __xlws_copy;
+                    __xlws.Name = name;
                 }
 
                 return __xlws;
@@ -309,7 +304,7 @@ namespace GarroTec.ExcelInterop
             {
                 int modulo = (dividend - 1) % 26; // Checks mod26 on integer.
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName; // Converts predivisor output to a single ASCII character.
-                dividend = (int)((dividend - modulo) / 26); // Subtracts modulo 26 and integer divisor to 26.
+                dividend = (dividend - modulo) / 26; // Subtracts modulo 26 and integer divisor to 26.
             }
 
             return columnName;
