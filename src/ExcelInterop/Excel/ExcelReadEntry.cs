@@ -107,9 +107,6 @@ namespace GarroTec.ExcelInterop
                     }
                 }
 
-                // Sets Value2 of Worksheet to object[,] engarray
-                var engarray = __range.Value2;
-
                 for (int i = __index; i <= __rows; i++)
                 {
                     // Creates a DataRow for every row in the Excel Worksheet.
@@ -118,7 +115,7 @@ namespace GarroTec.ExcelInterop
                     // Populates row.
                     for (int ii = 1; ii <= __columns; ii++)
                     {
-                        object __cellvalue = engarray[i, ii]; // Value in Array notation.
+                        object __cellvalue = __engarray[i, ii]; // Value in Array notation.
                         if (__cellvalue == null)
                         {
                             __dr[ii - 1] = ""; // Value for DataRow cell.
@@ -211,9 +208,6 @@ namespace GarroTec.ExcelInterop
                         __dt.Columns.Add(i.ToString());
                     }
                 }
-
-                // Sets Value2 of Worksheet to object[,] engarray
-                engarray = __xlws_range.Value2;
 
                 for (int i = __index; i <= __rows; i++)
                 {
